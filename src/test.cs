@@ -281,7 +281,7 @@ class test
 		      if (pid == procnum)
 		      {
 
-		     	Console.Write("0x{0:X} 0x{1:X} {2} ", ptr_flink, (ptr_flink - kerneloffset + puboffset - 0x88), pid); 
+		     	Console.Write("0x{0:X} 0x{1:X} {2} ", (ptr_flink-0x88), (ptr_flink - kerneloffset + puboffset - 0x88), pid); 
 
 		     	Console.WriteLine(process_name);
 		      	
@@ -680,8 +680,7 @@ class test
 			bytecontigpage= (uint)(g5*0x1000+(long)byteinpage6+56);
 		      	byte[] bytes91 = new byte[4];
 
-			// The bound uses <=, so no_pages + 1 dwords are printed.
-			for (int xx=0; xx<=no_pages; xx++)
+			for (int xx=0; xx<no_pages; xx++)
 			{
 
 			fsource7.Seek(bytecontigpage, SeekOrigin.Begin);
@@ -754,9 +753,7 @@ class test
 
 			fsource7.Seek(nastpxx, SeekOrigin.Begin);
 
-			// Runs 513 times because of the <=. The reads are sequential, so the stream position
-			// moves into the next 4 bytes after the table.
-			for (int xq=0; xq<=512; xq++)
+			for (int xq=0; xq<512; xq++)
 			{
 		      		fsource7.Read(bytekeypte, 0, 4);
 

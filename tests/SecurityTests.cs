@@ -135,7 +135,7 @@ public class SecurityTests
 	public void Process()
 	{
 		string o = Run("--process", "1500", "image.raw");
-		Assert.Contains(" 0x204000 1500 explorer.exe", o);
+		Assert.Contains("0x80203000 0x204000 1500 explorer.exe", o);
 		Assert.Contains("Object Table at 0xE1003010", o);
 		Assert.Contains("Token_Address at 0xE1000028", o);
 		Assert.Contains("User SID: S-1-x-21-111-222-333-1001", o);
@@ -146,7 +146,9 @@ public class SecurityTests
 		Assert.Contains("Segment address 0xE1005000", o);
 		Assert.Contains("Number of page frames: 0x3", o);
 		Assert.Contains("PAGE(0):0xA0, PAGE(1):0xA1, PAGE(2):0xA2, ", o);
+		Assert.DoesNotContain("PAGE(3)", o);
 		Assert.Contains("PDE(0): 0x610000 --> 0x400 0x401 0x402 ", o);
+		Assert.DoesNotContain("0x403", o);
 
 		Assert.Contains("Wrong process number!!!", Run("--process", "0", "image.raw"));
 	}
