@@ -982,6 +982,61 @@ class test
    }
 
 
+   /// <summary>
+   /// Steps through the same 24-byte records as FindPTE and prints every one: its index, which is
+   /// the page frame number, and its dwords at +4 and +20.
+   /// </summary>
+   public static int AllPages()
+   {
+
+      uint val;
+      uint vpte;
+
+      FileStream fsource1 = new FileStream(nazwa_obrazu,
+      FileMode.Open, FileAccess.Read,FileShare.None);
+
+      uint addr = 0;
+      addr = pfndatabase + puboffset - kerneloffset;
+
+      byte[] bytes = new byte[24];
+
+      for (int i = 0; i<65412; i++)
+      {
+
+      fsource1.Seek(addr, SeekOrigin.Begin);
+      fsource1.Read (bytes, 0, 24);
+
+      StringBuilder output = new StringBuilder();
+
+      for (int t = 23; t >= 20; t--)
+      {
+         output.AppendFormat("{0:X2}", bytes[t]);
+      }
+
+      string result = output.ToString();
+      val = uint.Parse(result, System.Globalization.NumberStyles.HexNumber);
+
+      StringBuilder outputx = new StringBuilder();
+
+      for (int t = 7; t >= 4; t--)
+      {
+         outputx.AppendFormat("{0:X2}", bytes[t]);
+      }
+
+      string resultx = outputx.ToString();
+      vpte = uint.Parse(resultx, System.Globalization.NumberStyles.HexNumber);
+
+      Console.WriteLine("PFN {0:X}: VA of pfn at 0x{1:X}, PFN NUMBER is {2:X}", i, vpte, val);
+
+      addr = addr+24;
+      }
+
+      fsource1.Close();
+      return 0;
+
+   }
+
+
 
    public static int Main(string[] astrArgs)
    {
@@ -1210,6 +1265,13 @@ class test
 
 
       FindPTE(d20);
+      break;
+
+  case "--allpages":
+      nazwa_obrazu = astrArgs[1];
+
+      ReadParam(); // fetch parameters from config.txt
+      AllPages();
       break;
 
   default:

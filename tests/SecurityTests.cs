@@ -162,6 +162,15 @@ public class SecurityTests
 	}
 
 	[Fact]
+	public void AllPages()
+	{
+		string o = Run("--allpages", "image.raw");
+		Assert.Contains("PFN 2: VA of pfn at 0xC0300C00, PFN NUMBER is 0" + Environment.NewLine, o);
+		Assert.Contains("PFN 703: VA of pfn at 0xC038400C, PFN NUMBER is 1234" + Environment.NewLine, o);
+		Assert.Contains("PFN FF83: VA of pfn at 0x0, PFN NUMBER is 0" + Environment.NewLine, o);
+	}
+
+	[Fact]
 	public void UnknownCommand()
 	{
 		Assert.Contains("command is not supported yet!!!", Run("--bogus", "image.raw"));
