@@ -175,8 +175,9 @@ class test
 	      byte[] bytes2 = new byte[4];
 
 	      Console.WriteLine("0x{0:X} System", vptr_flink); 
-	      // Slot 0 holds the first entry, and walked entries go to slots 1 and above. proctab has
-	      // 100 slots, so more than 99 walked entries would overrun it.
+	      // Slot 0 holds the first entry, and walked entries go to slots 1 and above. proctab is
+	      // doubled whenever it would not keep the two slots past the last entry that the
+	      // hidden-process scan reads.
 	      proctab[0] = vptr_flink;
 	      
 	      while (ptr_flink != vptr_head)
@@ -225,6 +226,7 @@ class test
 		      adr_virtual = ptr_flink-0x88;
 		      // The stored value is the entry's virtual address, not its file offset. The
 		      // hidden-process check compares against exactly this value.
+		      if (k+4 > proctab.Length) Array.Resize(ref proctab, proctab.Length*2);
 		      proctab[k+1]=adr_virtual;
 		      k++;
 	      }
@@ -805,6 +807,7 @@ class test
 		      }
 		      k++;
 	      }
+		      fsource1.Close();
       }
 
 	DateTime dd_d = DateTime.Now;

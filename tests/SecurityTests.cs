@@ -33,6 +33,8 @@ public class SecurityTests
 		string dir = Path.Combine(Path.GetTempPath(), "security-" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);
 		File.WriteAllText(Path.Combine(dir, "config.txt"), "Public = 00001000\nRVA  = 00400000\nPsInitial = 000A0000\n");
+		Directory.CreateDirectory(Path.Combine(dir, "big"));
+		File.WriteAllText(Path.Combine(dir, "big", "config.txt"), "Public = 00001000\nRVA  = 00400000\nPsInitial = 000A0010\n");
 		using (f = new FileStream(Path.Combine(dir, "image.raw"), FileMode.Create))
 		{
 			f.SetLength(0x2A00000);
@@ -78,15 +80,23 @@ public class SecurityTests
 			D(0x610008, 0xFFFFF000);
 			D(0x610000 + 511 * 4, 0x402067);
 			D(0x610000 + 512 * 4, 0x403067);
+
+			// big/config.txt's list: a first entry and 100 more, past proctab's first 100 slots
+			D(0x4A0010, 0x82000000);
+			Kv(0x82000000 + 140, 0x80300100);
+			D(0x300104, 0x82000000 + 100 * 0x1000 + 0x88);
+			for (uint i = 0; i < 100; i++) Kv(0x82000000 + i * 0x1000 + 0x88, 0x82000000 + (i + 1) * 0x1000 + 0x88);
 		}
 		return dir;
 	}
 
-	static string Run(params string[] args)
+	static string Run(params string[] args) { return RunIn(Dir, args); }
+
+	static string RunIn(string dir, params string[] args)
 	{
 		TextWriter old = Console.Out;
 		StringWriter sw = new StringWriter();
-		Directory.SetCurrentDirectory(Dir);
+		Directory.SetCurrentDirectory(dir);
 		Console.SetOut(sw);
 		try { rc = test.Main(args); }
 		finally { Console.SetOut(old); }
@@ -117,6 +127,10 @@ public class SecurityTests
 		Assert.Contains("0x80203000 0x204000 1500 explorer.exe", o);
 		Assert.DoesNotContain("rootkit", o);
 		Assert.Contains("Total number of enumerated processes [4]", o);
+
+		o = RunIn(Path.Combine(Dir, "big"), "--allprocesses", "../image.raw");
+		Assert.Contains("0x82064000 0x2065000 0 ", o);
+		Assert.Contains("Total number of enumerated processes [101]", o);
 	}
 
 	[Fact]
