@@ -498,30 +498,30 @@ class test
 		      	
 		      	/* creation time */
 			fsource4.Seek(ptr_flink - kerneloffset + puboffset - 0x88 + 112, SeekOrigin.Begin);
-			byte[] bytes7_c002 = new byte[8];
-			fsource4.Read(bytes7_c002, 0, 8);
+			byte[] bytes_created = new byte[8];
+			fsource4.Read(bytes_created, 0, 8);
 
-		      	StringBuilder output7_c002 = new StringBuilder();
+		      	StringBuilder output_created = new StringBuilder();
 
 		      	for (int i = 7; i >= 0; i--)
 		      	{
-			      output7_c002.AppendFormat("{0:X2}", bytes7_c002[i]);
+			      output_created.AppendFormat("{0:X2}", bytes_created[i]);
 		      	}
 
 
-		      	string result7_c002 = output7_c002.ToString();
+		      	string result_created = output_created.ToString();
 		      	
 			long createdtime;
 			// long.Parse with HexNumber treats a leading high bit as negative, so values of
 			// 0x8000000000000000 and above become negative.
-			createdtime = long.Parse(result7_c002, System.Globalization.NumberStyles.HexNumber);
+			createdtime = long.Parse(result_created, System.Globalization.NumberStyles.HexNumber);
 			// The stored value counts 100-nanosecond units since 1601-01-01, and DateTime ticks
 			// use the same unit from 0001-01-01. Adding the 1601 tick base therefore gives a
 			// DateTime directly, and its Kind is Unspecified.
 			DateTime date1 = new DateTime (1601,1,1,0,0,0,0);
         		long AddingTicks = date1.Ticks;
-        		long result004 = createdtime+AddingTicks;
-        		DateTime date2 = new DateTime(result004);
+        		long created_ticks = createdtime+AddingTicks;
+        		DateTime date2 = new DateTime(created_ticks);
 			Console.WriteLine("UTC-time of process inititation: {0} ", date2);
 
 
@@ -810,9 +810,9 @@ class test
 		      fsource1.Close();
       }
 
-	DateTime dd_d = DateTime.Now;
+	DateTime finished = DateTime.Now;
 
-	Console.WriteLine("All tasks finished at {0}", dd_d);
+	Console.WriteLine("All tasks finished at {0}", finished);
 
       return k;
 }
@@ -1234,40 +1234,40 @@ class test
       break;
 
   case "--process":
-     string  xc1_001 = astrArgs[1];
+     string  pid_string = astrArgs[1];
       nazwa_obrazu = astrArgs[2];
 
-      uint iname=0; 
+      uint pid=0; 
 	// The PID is parsed as decimal and must lie in 1..10000. uint.Parse throws on text that is not
 	// a number.
-	iname = uint.Parse(xc1_001);
-      if (iname < 1   ||   iname > 10000)
+	pid = uint.Parse(pid_string);
+      if (pid < 1   ||   pid > 10000)
             {
                 Console.Write("Wrong process number!!!");
                 break;
             }
 
       ReadParam();
-      EnumPSLinkedList(iname);
+      EnumPSLinkedList(pid);
 
 
       break;
 
   case "--pfn":
       nazwa_obrazu = astrArgs[2];
-      string g1 = astrArgs[1];
+      string pfn_string = astrArgs[1];
       Console.Write("You selected ");
-      Console.WriteLine(g1);
+      Console.WriteLine(pfn_string);
 
-      uint d20=0;
+      uint pfn_number=0;
       
       // The PFN number is parsed as hex, unlike the decimal PID.
-      d20 = uint.Parse(g1, System.Globalization.NumberStyles.HexNumber);
+      pfn_number = uint.Parse(pfn_string, System.Globalization.NumberStyles.HexNumber);
 
       ReadParam(); // fetch parameters from config.txt
 
 
-      FindPTE(d20);
+      FindPTE(pfn_number);
       break;
 
   case "--allpages":
