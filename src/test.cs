@@ -86,7 +86,7 @@ class test
 
       long filesize = 0;
 
-      filesize = (long)fileinfo.Length;
+      filesize = fileinfo.Length;
       DateTime created = fileinfo.CreationTime;
 
 
@@ -679,7 +679,7 @@ class test
 			uint bytecontigpage;
 			// The subsection entries are read as consecutive dwords starting at the segment offset
 			// + 56.
-			bytecontigpage= (uint)(g5*0x1000+(long)byteinpage6+56);
+			bytecontigpage= (uint)(g5*0x1000+byteinpage6+56);
 		      	byte[] bytes91 = new byte[4];
 
 			for (int xx=0; xx<no_pages; xx++)
